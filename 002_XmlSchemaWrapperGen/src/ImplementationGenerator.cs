@@ -121,7 +121,8 @@ namespace XmlSchemaWrapperGen
                 return null;
             }
 
-            int classKeyWordIndex = codeString.IndexOf(" class ", xmlAttributeDeclartionIndex);
+            // Case is ignored, so VB's "Partial Public Class" is found too.
+            int classKeyWordIndex = codeString.IndexOf(" class ", xmlAttributeDeclartionIndex, StringComparison.OrdinalIgnoreCase);
             if (classKeyWordIndex < 0)
             {
                 return null;
@@ -143,10 +144,11 @@ namespace XmlSchemaWrapperGen
                 classNameStartIndex = Math.Max(classNameStartIndex, classNameStartIndex2);
             }
 
-            char[] spaceChars = { ' ', ';', ':' };
+            char[] spaceChars = { ' ', ';', ':', '\r', '\n', '{', '(' };
             int classNameEndIndex = codeString.IndexOfAny(spaceChars, classNameStartIndex);
 
-            // Name runs from the first letter after " class " to the next space, ';' or ':'.
+            // Name runs from the first letter after " class " to the next space, ';', ':', line
+            // break, '{' or '('.
             // Example: "public partial class Order : object" gives "Order". If no delimiter
             // follows, IndexOfAny returns -1 and Substring throws.
             string rootClassName = codeString.Substring(classNameStartIndex, classNameEndIndex - classNameStartIndex);

@@ -171,8 +171,9 @@ namespace XmlSchemaWrapperGen
             }
 
             // The search starts after the attribute, so the first " class " following it is taken
-            // as the root class, which assumes the attribute sits directly above that class.
-            int classNamePos = fullCode.IndexOf(" class ", rootAttrPos);
+            // as the root class, which assumes the attribute sits directly above that class. Case
+            // is ignored, so VB's "Partial Public Class" is found too.
+            int classNamePos = fullCode.IndexOf(" class ", rootAttrPos, StringComparison.OrdinalIgnoreCase);
 
             if (classNamePos < 0)
             {
@@ -199,9 +200,9 @@ namespace XmlSchemaWrapperGen
                 nameStart = Math.Max(nameStart, upperCaseNameStart);
             }
 
-            char[] delimitors = { ' ', ';', ':' };
-            // The name ends at a space, ';' or ':', so "class Foo : Base" yields "Foo"; a name
-            // followed directly by a newline or '{' is not cut there.
+            char[] delimitors = { ' ', ';', ':', '\r', '\n', '{', '(' };
+            // The name ends at a space, ';', ':', a line break, '{' or '(', so "class Foo : Base"
+            // yields "Foo" and VB's "Class Foo" at the end of its line yields "Foo".
             int nameEnd = fullCode.IndexOfAny(delimitors, nameStart);
 
             // For "public partial class Order : object" the name starts at 'O' and ends at the

@@ -12,6 +12,7 @@ using EnvDTE;
 using EnvDTE80;
 using Microsoft.Win32;
 using ICSharpCode.NRefactory;
+using Process = System.Diagnostics.Process;
 using XmlSchemaWrapperGen;
 
 namespace XmlSchemaAddon
