@@ -150,21 +150,20 @@ namespace Tests
                 return;
             }
             m_busy = true;
-            try
+            Action<Form> step = m_steps.Count == 0 ? (w => Click(w, "buttonCancel")) : m_steps.Dequeue();
+            // Posted, not run here: Mono's timer does not tick again while a tick runs, and a step
+            // may wait on a message box that a later tick closes.
+            wizard.BeginInvoke((Action)(() =>
             {
-                if (m_steps.Count == 0)
+                try
                 {
-                    Click(wizard, "buttonCancel");
+                    step(wizard);
                 }
-                else
+                finally
                 {
-                    m_steps.Dequeue()(wizard);
+                    m_busy = false;
                 }
-            }
-            finally
-            {
-                m_busy = false;
-            }
+            }));
         }
 
         internal static T Control<T>(Form wizard, string name) where T : Control
@@ -189,21 +188,24 @@ namespace Tests
         }
     }
 
-    /// <summary>An object of an interface known only at run time, which records each call made to it.</summary>
+    /// <summary>An object of an interface, which records each call made to it and answers from a delegate.</summary>
     internal class Recorder : RealProxy
     {
+        private readonly Func<string, object> m_answer;
+
         internal readonly List<object[]> Calls = new List<object[]>();
 
-        internal Recorder(Type type)
+        internal Recorder(Type type, Func<string, object> answer = null)
             : base(type)
         {
+            m_answer = answer ?? (name => null);
         }
 
         public override IMessage Invoke(IMessage msg)
         {
             IMethodCallMessage call = (IMethodCallMessage)msg;
             Calls.Add(call.Args);
-            return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            return new ReturnMessage(m_answer(call.MethodName), null, 0, call.LogicalCallContext, call);
         }
     }
 }

@@ -93,9 +93,9 @@ namespace Tests
             new InterfaceGenerator().CreateComWrapperInterface(new StringReader(Proxy("cs")), SupportedLanguage.CSharp, InterfaceGuid, interfaces);
             ImplementationGenerator generator = new ImplementationGenerator();
             generator.CreateComWrapper(new StringReader(Proxy("cs")), SupportedLanguage.CSharp, ClassGuid, wrappers, Schema());
-            string library = Path.Combine(folder, "orders.dll");
+            string library = Path.Combine(folder, "library.dll");
             generator.CompileCSharpCode(new List<string> { proxy, interfaces, wrappers }, library, true);
-            Assert.True(File.Exists(Path.Combine(folder, "orders.xml")));
+            Assert.True(File.Exists(Path.Combine(folder, "library.xml")));
 
             Assembly assembly = Assembly.LoadFrom(library);
             Type factoryType = assembly.GetType("Acme.Orders.ComXml.XmlFactory");

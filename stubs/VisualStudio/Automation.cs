@@ -3,6 +3,7 @@
 // throws NotImplementedException.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -35,6 +36,10 @@ namespace VisualStudio
             }
             object[] args = call.Args;
             object result = member(args);
+            if (((MethodInfo)call.MethodBase).ReturnType == typeof(void))
+            {
+                result = null;
+            }
             return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
         }
 

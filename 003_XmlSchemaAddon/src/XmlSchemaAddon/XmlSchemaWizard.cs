@@ -1174,6 +1174,9 @@ namespace XmlSchemaAddon
 
             writer.Close();
 
+            // Mono's FileInfo keeps the state read before the file was created, and MoveTo trusts it.
+            fileInfo.Refresh();
+
             return fileInfo;
         }
 
