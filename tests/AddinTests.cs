@@ -47,7 +47,9 @@ namespace Tests
         {
             using (User user = new User(steps))
             {
-                Assert.Equal(0, VisualStudio.Program.Main(new[] { m_project }));
+                int exitCode = VisualStudio.Program.Main(new[] { m_project });
+                Assert.Null(user.Error);
+                Assert.Equal(0, exitCode);
                 return user.Messages;
             }
         }

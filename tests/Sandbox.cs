@@ -125,6 +125,9 @@ namespace Tests
 
         internal readonly List<string> Messages = new List<string>();
 
+        /// <summary>What a step threw; the wizard is closed then.</summary>
+        internal Exception Error;
+
         internal User(params Action<Form>[] steps)
         {
             m_steps = new Queue<Action<Form>>(steps);
@@ -158,6 +161,11 @@ namespace Tests
                 try
                 {
                     step(wizard);
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                    wizard.Close();
                 }
                 finally
                 {
