@@ -162,9 +162,9 @@ namespace Tests
                 {
                     step(wizard);
                 }
-                catch (Exception e)
+                catch (Exception error)
                 {
-                    Error = e;
+                    Error = error;
                     wizard.Close();
                 }
                 finally
