@@ -144,11 +144,11 @@ namespace XmlSchemaWrapperGen
                 classNameStartIndex = Math.Max(classNameStartIndex, classNameStartIndex2);
             }
 
-            char[] spaceChars = { ' ', ';', ':', '\r', '\n', '{', '(' };
+            char[] spaceChars = { ' ', ';', ':', '\r', '\n' };
             int classNameEndIndex = codeString.IndexOfAny(spaceChars, classNameStartIndex);
 
-            // Name runs from the first letter after " class " to the next space, ';', ':', line
-            // break, '{' or '('.
+            // Name runs from the first letter after " class " to the next space, ';', ':' or line
+            // break.
             // Example: "public partial class Order : object" gives "Order". If no delimiter
             // follows, IndexOfAny returns -1 and Substring throws.
             string rootClassName = codeString.Substring(classNameStartIndex, classNameEndIndex - classNameStartIndex);

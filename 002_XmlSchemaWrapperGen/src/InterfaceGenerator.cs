@@ -200,9 +200,9 @@ namespace XmlSchemaWrapperGen
                 nameStart = Math.Max(nameStart, upperCaseNameStart);
             }
 
-            char[] delimitors = { ' ', ';', ':', '\r', '\n', '{', '(' };
-            // The name ends at a space, ';', ':', a line break, '{' or '(', so "class Foo : Base"
-            // yields "Foo" and VB's "Class Foo" at the end of its line yields "Foo".
+            char[] delimitors = { ' ', ';', ':', '\r', '\n' };
+            // The name ends at a space, ';', ':' or a line break, so "class Foo : Base" yields "Foo"
+            // and VB's "Class Foo" at the end of its line yields "Foo".
             int nameEnd = fullCode.IndexOfAny(delimitors, nameStart);
 
             // For "public partial class Order : object" the name starts at 'O' and ends at the
