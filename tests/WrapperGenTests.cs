@@ -127,11 +127,12 @@ namespace Tests
             Assert.Contains("<Name>Bob</Name>", (string)args[0]);
 
             // A document without its required Id breaks the schema: only a validating reader tells.
+            // Each reader reports to its own validator, even when built before the other.
             string invalid = Document.Replace(" Id=\"7\"", "");
-            Assert.NotNull(Sandbox.Call(reader, "ReadFromStream", invalid));
             Type validatorType = assembly.GetType("Acme.Orders.ComXml.Interfaces.IXmlValidator");
             Recorder recorder = new Recorder(validatorType);
             object validating = factoryType.GetMethod("CreateReader", new[] { validatorType }).Invoke(factory, new[] { recorder.GetTransparentProxy() });
+            Assert.NotNull(Sandbox.Call(reader, "ReadFromStream", invalid));
             Assert.Empty(recorder.Calls);
             Sandbox.Call(validating, "ReadFromStream", invalid);
             Assert.NotEmpty(recorder.Calls);

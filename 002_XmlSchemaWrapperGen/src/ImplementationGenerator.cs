@@ -511,11 +511,10 @@ namespace XmlSchemaWrapperGen
             xmlReader.BaseTypes.Add("IXmlReader");
             this.AddComAttributes(xmlReader);
 
-            // The settings and serializer are static but are reassigned in every reader
-            // constructor. The last-built reader's settings, including its validation event
-            // subscription, are the ones every reader uses.
+            // Each reader has its own settings, so it validates through its own validation event
+            // subscription. The serializer is static but is reassigned in every reader constructor.
             CodeMemberField xmlReaderSettings = new CodeMemberField(typeof(XmlReaderSettings), "m_xmlReaderSettings");
-            xmlReaderSettings.Attributes = MemberAttributes.Static | MemberAttributes.Private;
+            xmlReaderSettings.Attributes = MemberAttributes.Private;
             xmlReader.Members.Add(xmlReaderSettings);
 
             CodeMemberField serializer = new CodeMemberField(typeof(XmlSerializer), "m_serializer");

@@ -28,7 +28,9 @@ namespace InstallUtil
                     t.GetCustomAttributes(typeof(RunInstallerAttribute), false).Cast<RunInstallerAttribute>().Any(a => a.RunInstaller)))
                 {
                     Installer installer = (Installer)Activator.CreateInstance(type);
-                    installer.Context = new InstallContext(null, new[] { "assemblypath=" + assemblyPath });
+                    // Mono's InstallContext lowercases its arguments, values included: the path is set as it is.
+                    installer.Context = new InstallContext();
+                    installer.Context.Parameters["assemblypath"] = assemblyPath;
                     IDictionary savedState = new Hashtable();
                     if (args[0] == "install")
                     {
