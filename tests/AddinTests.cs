@@ -108,8 +108,13 @@ namespace Tests
             object order = Sandbox.Call(reader, "ReadFromStream", "<Order Id=\"3\"><Customer><Name>Ada</Name></Customer><Status>Open</Status></Order>");
             Assert.Equal(3, Sandbox.Call(order, "Id"));
 
-            // Again: the files are replaced by the new run's.
+            // Again, with the folder left out of the project and a file of the user's in it: the
+            // folder joins the project with that file, and the run's files are replaced.
+            File.WriteAllText(m_project, File.ReadAllText(m_project).Replace("</Project>", "<ItemGroup><None Remove=\"orders_Objects\\**\" /></ItemGroup></Project>"));
+            File.WriteAllText(Path.Combine(m_objects, "notes.txt"), "mine");
             Assert.Equal(new[] { "Class library created successfully." }, Start(Execute(false)));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(m_objects, "notes.txt")));
+            Assert.DoesNotContain("orders_Objects", File.ReadAllText(m_project));
             Assert.Contains("Factory class COM guid: " + m_guids[2], File.ReadAllText(Path.Combine(m_objects, "orders.txt")));
         }
 

@@ -25,6 +25,12 @@ namespace Tests
             return File.ReadAllText(Path.Combine(Sandbox.Data, "orders." + language));
         }
 
+        /// <summary>The C# proxy as xsd.exe writes it without a namespace option.</summary>
+        private static string GlobalProxy()
+        {
+            return Proxy("cs").Replace("namespace Acme.Orders {", "").TrimEnd().TrimEnd('}');
+        }
+
         private static string Schema()
         {
             return File.ReadAllText(Path.Combine(Sandbox.Data, "orders.xsd"));
@@ -61,6 +67,9 @@ namespace Tests
             string folder = Sandbox.NewFolder();
             new InterfaceGenerator().CreateComWrapperInterface(new StringReader(Proxy("vb")), SupportedLanguage.VBNet, InterfaceGuid, Path.Combine(folder, "i.vb"));
             Assert.Contains("Public Interface IOrder", File.ReadAllText(Path.Combine(folder, "i.vb")));
+
+            // Proxy code made without a namespace option has its types in the global namespace.
+            Assert.Equal("ComXml.Interfaces", new InterfaceGenerator().CreateComWrapperInterface(new StringReader(GlobalProxy()), SupportedLanguage.CSharp, InterfaceGuid).Name);
         }
 
         [Fact]
@@ -79,25 +88,15 @@ namespace Tests
             new ImplementationGenerator().CreateComWrapper(new StringReader(Proxy("vb")), SupportedLanguage.VBNet, ClassGuid, Path.Combine(folder, "w.vb"), Schema());
             string code = File.ReadAllText(Path.Combine(folder, "w.vb"));
             Assert.Contains("Public Class XmlFactory", code);
-            Assert.Contains("Private Class OrderWrapper", code);
+            Assert.Contains("Friend Class OrderWrapper", code);
         }
 
         [Fact]
         public void CompiledLibraryReadsValidatesAndWrites()
         {
             string folder = Sandbox.NewFolder();
-            string proxy = Path.Combine(folder, "orders.cs");
-            File.WriteAllText(proxy, Proxy("cs"));
-            string interfaces = Path.Combine(folder, "interfaces.cs");
-            string wrappers = Path.Combine(folder, "wrappers.cs");
-            new InterfaceGenerator().CreateComWrapperInterface(new StringReader(Proxy("cs")), SupportedLanguage.CSharp, InterfaceGuid, interfaces);
-            ImplementationGenerator generator = new ImplementationGenerator();
-            generator.CreateComWrapper(new StringReader(Proxy("cs")), SupportedLanguage.CSharp, ClassGuid, wrappers, Schema());
-            string library = Path.Combine(folder, "library.dll");
-            generator.CompileCSharpCode(new List<string> { proxy, interfaces, wrappers }, library, true);
+            Assembly assembly = Assembly.LoadFrom(Compile(folder, Proxy("cs"), "library"));
             Assert.True(File.Exists(Path.Combine(folder, "library.xml")));
-
-            Assembly assembly = Assembly.LoadFrom(library);
             Type factoryType = assembly.GetType("Acme.Orders.ComXml.XmlFactory");
             Assert.Equal(ClassGuid, factoryType.GUID);
             Assert.Equal(InterfaceGuid, assembly.GetType("Acme.Orders.ComXml.Interfaces.IXmlFactory").GUID);
@@ -137,6 +136,36 @@ namespace Tests
             Sandbox.Call(validating, "ReadFromStream", invalid);
             Assert.NotEmpty(recorder.Calls);
             Assert.Equal("Error", recorder.Calls[0][1].ToString());
+
+            // An optional child object left out is read, set and written as null.
+            order = Sandbox.Call(reader, "ReadFromStream", "<Order Id=\"8\"><Status>Open</Status></Order>");
+            Assert.Null(Sandbox.Call(order, "Customer"));
+            Sandbox.Call(order, "Customer", new object[] { null });
+            args[1] = Sandbox.Call(factory, "CreateOrder");
+            writer.GetType().GetInterfaces()[0].GetMethod("WriteToStream").Invoke(writer, args);
+            Assert.DoesNotContain("<Customer", (string)args[0]);
+
+            // Proxy code in the global namespace compiles too; code that fails to compile is refused.
+            string global = Sandbox.NewFolder();
+            Assert.NotNull(Assembly.LoadFrom(Compile(global, GlobalProxy(), "global")).GetType("ComXml.XmlFactory"));
+            File.Delete(Path.Combine(global, "interfaces.cs"));
+            Assert.Throws<InvalidDataException>(() => new ImplementationGenerator().CompileCSharpCode(
+                new List<string> { Path.Combine(global, "orders.cs"), Path.Combine(global, "wrappers.cs") }, Path.Combine(global, "broken.dll"), false));
+        }
+
+        /// <summary>Writes the proxy, its interfaces and its wrappers into the folder and compiles them to a library there.</summary>
+        private static string Compile(string folder, string proxyCode, string name)
+        {
+            string proxy = Path.Combine(folder, "orders.cs");
+            File.WriteAllText(proxy, proxyCode);
+            string interfaces = Path.Combine(folder, "interfaces.cs");
+            string wrappers = Path.Combine(folder, "wrappers.cs");
+            new InterfaceGenerator().CreateComWrapperInterface(new StringReader(proxyCode), SupportedLanguage.CSharp, InterfaceGuid, interfaces);
+            ImplementationGenerator generator = new ImplementationGenerator();
+            generator.CreateComWrapper(new StringReader(proxyCode), SupportedLanguage.CSharp, ClassGuid, wrappers, Schema());
+            string library = Path.Combine(folder, name + ".dll");
+            generator.CompileCSharpCode(new List<string> { proxy, interfaces, wrappers }, library, true);
+            return library;
         }
 
         private static void AssertOrder(object order)

@@ -191,10 +191,10 @@ namespace XmlSchemaWrapperGen
             {
                 case SupportedLanguage.VBNet:
                     // The text is rewritten after generation so that every class except XmlFactory
-                    // becomes non-public. The plain string replace also changes the same words
-                    // where they appear inside comments or string literals.
-                    textOut.Replace("Public Class", "Private Class");
-                    textOut.Replace("Private Class XmlFactory", "Public Class XmlFactory");
+                    // becomes Friend, VB's internal. The plain string replace also changes the same
+                    // words where they appear inside comments or string literals.
+                    textOut.Replace("Public Class", "Friend Class");
+                    textOut.Replace("Friend Class XmlFactory", "Public Class XmlFactory");
                     break;
                 case SupportedLanguage.CSharp:
                     // XmlFactory must come out public after the blanket "internal" rewrite; the
@@ -230,7 +230,7 @@ namespace XmlSchemaWrapperGen
             {
                 // The XML doc file sits beside the assembly with the same base name. Example:
                 // "out\Lib.dll" gives "out\Lib.xml".
-                string xmlDocFilePath = Path.GetDirectoryName(outputFilePath) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(outputFilePath) + ".xml";
+                string xmlDocFilePath = Path.Combine(Path.GetDirectoryName(outputFilePath), Path.GetFileNameWithoutExtension(outputFilePath) + ".xml");
                 compileParams.CompilerOptions = "/doc:" + '"' + xmlDocFilePath + '"';
             }
 
@@ -240,14 +240,18 @@ namespace XmlSchemaWrapperGen
 
             //-------------Collect compilation errors------------//
             StringBuilder compileErrors = new StringBuilder(250);
-            // Errors are gathered into compileErrors, but the result is not returned or thrown, so
-            // the caller sees no failure. If result is null, the loop dereferences it.
-            if (result == null || result.Errors.Count > 0)
+            // Errors and warnings are gathered into compileErrors; when there are errors, no
+            // library was built, and they are thrown to the caller.
+            if (result != null && result.Errors.Count > 0)
             {
                 for (int i = 0; i < result.Errors.Count; ++i)
                 {
                     compileErrors.AppendLine(result.Errors[i].ToString());
                 }
+            }
+            if (result == null || result.Errors.HasErrors)
+            {
+                throw new InvalidDataException(String.Format("Errors detected while compiling {0}: \r\n{1}", outputFilePath, compileErrors));
             }
             //----------------------------------------------//
         }
@@ -270,13 +274,13 @@ namespace XmlSchemaWrapperGen
             CodeDomVisitor VBvisitor = new CodeDomVisitor();
             VBvisitor.VisitCompilationUnit(parser.CompilationUnit, null);
 
-            // Removing at i shifts the next namespace into slot i, and the loop still advances, so
-            // two empty namespaces in a row leave the second one in place.
+            // Removing at i shifts the next namespace into slot i, so i steps back to look at it.
             for (int i = 0; i < VBvisitor.codeCompileUnit.Namespaces.Count; ++i)
             {
                 if (VBvisitor.codeCompileUnit.Namespaces[i].Types.Count == 0)
                 {
                     VBvisitor.codeCompileUnit.Namespaces.RemoveAt(i);
+                    --i;
                 }
             }
 
@@ -292,9 +296,11 @@ namespace XmlSchemaWrapperGen
         /// <returns></returns>
         private CodeNamespace TransformToWrapper(CodeNamespace proxyNs, string schema, string rootClassName)
         {
+            // Proxy types in the global namespace give "ComXml" and "ComXml.Interfaces".
+            string namespacePrefix = proxyNs.Name.Length > 0 ? proxyNs.Name + "." : "";
             m_proxyNamespaceName = proxyNs.Name;
-            m_impNamespaceName = proxyNs.Name + ".ComXml";
-            m_InterfaceNamespaceName = proxyNs.Name + ".ComXml.Interfaces";
+            m_impNamespaceName = namespacePrefix + "ComXml";
+            m_InterfaceNamespaceName = namespacePrefix + "ComXml.Interfaces";
 
             CodeNamespace implCode = new CodeNamespace(m_impNamespaceName);
             implCode.Imports.Add(new CodeNamespaceImport(m_InterfaceNamespaceName));
@@ -372,10 +378,12 @@ namespace XmlSchemaWrapperGen
                     CodePropertyReferenceExpression right = new CodePropertyReferenceExpression(decopiedObjectRef, prop.Name);
 
                     // Enums are copied by name through Enum.Parse. The interface-side enum and the
-                    // proxy enum are different types that share member names.
+                    // proxy enum are different types that share member names, so the proxy enum is
+                    // named from the global namespace down.
                     if(m_schemaEnumLst.Contains(prop.Type.BaseType))
                     {
-                        CodeTypeOfExpression enumType = new CodeTypeOfExpression(m_proxyNamespaceName + "." + prop.Type.BaseType);
+                        string proxyEnumName = m_proxyNamespaceName.Length > 0 ? m_proxyNamespaceName + "." + prop.Type.BaseType : prop.Type.BaseType;
+                        CodeTypeOfExpression enumType = new CodeTypeOfExpression(new CodeTypeReference(proxyEnumName, CodeTypeReferenceOptions.GlobalReference));
                         CodeMethodInvokeExpression enumParse = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(Enum)), "Parse",
                             enumType, new CodeMethodInvokeExpression(right, "ToString"));
                         proxyDecopier.Statements.Add(new CodeAssignStatement(left, new CodeCastExpression(enumType.Type, enumParse)));
@@ -386,10 +394,10 @@ namespace XmlSchemaWrapperGen
                     }
                     else if (prop.Type.ArrayRank == 0)
                     {
-                        // A null single-object property is still passed to GetProxyClass, which
-                        // then reads members from null.
+                        // A null single-object property is left null in the new proxy object.
                         CodeMethodInvokeExpression recursiveCopyExpr = new CodeMethodInvokeExpression(null, proxyDecopier.Name, right);
-                        proxyDecopier.Statements.Add(new CodeAssignStatement(left, recursiveCopyExpr));
+                        CodeBinaryOperatorExpression isSet = new CodeBinaryOperatorExpression(right, CodeBinaryOperatorType.IdentityInequality, new CodePrimitiveExpression(null));
+                        proxyDecopier.Statements.Add(new CodeConditionStatement(isSet, new CodeAssignStatement(left, recursiveCopyExpr)));
                     }
                     else
                     {
@@ -648,10 +656,10 @@ namespace XmlSchemaWrapperGen
             CodeMethodInvokeExpression deserialObj = new CodeMethodInvokeExpression(serialPropRef, methodName, xmlReaderVarRef);
 
             setSettings = new CodeAssignStatement(objectReaderVarRef, new CodeCastExpression(schemaRootClassName, deserialObj));
-            errorSink.Statements.Add(new CodeConditionStatement(readerMoved, setSettings));
-            // Close is not in a finally block, so an exception from Deserialize leaves the reader
-            // open.
-            errorSink.Statements.Add(new CodeMethodInvokeExpression(xmlReaderVarRef, "Close"));
+            // Close is in a finally block, so an exception from Deserialize closes the reader too.
+            CodeTryCatchFinallyStatement readAndClose = new CodeTryCatchFinallyStatement(new CodeStatement[] { new CodeConditionStatement(readerMoved, setSettings) },
+                new CodeCatchClause[0], new CodeStatement[] { new CodeExpressionStatement(new CodeMethodInvokeExpression(xmlReaderVarRef, "Close")) });
+            errorSink.Statements.Add(readAndClose);
 
             errorSink.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
                 new CodeMethodReturnStatement(nullRef)));
@@ -679,8 +687,7 @@ namespace XmlSchemaWrapperGen
             // to the variable "reader" by name, so the new declaration above must keep that name.
             errorSink.Statements.Add(objectReaderVar);
 
-            errorSink.Statements.Add(new CodeConditionStatement(readerMoved, setSettings));
-            errorSink.Statements.Add(new CodeMethodInvokeExpression(xmlReaderVarRef, "Close"));
+            errorSink.Statements.Add(readAndClose);
 
             errorSink.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
                 new CodeMethodReturnStatement(nullRef)));
@@ -748,22 +755,22 @@ namespace XmlSchemaWrapperGen
             CodeObjectCreateExpression outputStream = new CodeObjectCreateExpression(typeof(FileStream), new CodeArgumentReferenceExpression(saver.Parameters[0].Name),
                 new CodeVariableReferenceExpression("System.IO.FileMode.Create"), new CodeVariableReferenceExpression("System.IO.FileAccess.Write"));
 
-            // The file is created or truncated before serializing, so a failure in GetProxyClass
-            // or Serialize leaves a truncated file and an open stream.
+            // The object is converted before the file is created or truncated, and the stream is
+            // closed in a finally block, so a failure in Serialize closes it too.
             CodeVariableDeclarationStatement outputStreamVar = new CodeVariableDeclarationStatement(typeof(Stream), "stream", outputStream);
             CodeVariableReferenceExpression outputStreamVarRef = new CodeVariableReferenceExpression(outputStreamVar.Name);
-            saver.Statements.Add(outputStreamVar);
 
             CodeTypeReferenceExpression thisRefExpr = new CodeTypeReferenceExpression(xmlWriter.Name);
             methodName = "GetProxyClass";
             CodeMethodInvokeExpression decopier = new CodeMethodInvokeExpression(thisRefExpr, methodName, new CodeArgumentReferenceExpression(saver.Parameters[1].Name));
             CodeVariableDeclarationStatement decopiedVar = new CodeVariableDeclarationStatement(schemaRootClassName, "rawObj", decopier);
             saver.Statements.Add(decopiedVar);
+            saver.Statements.Add(outputStreamVar);
 
             methodName = "Serialize";
             CodeMethodInvokeExpression serializeCall = new CodeMethodInvokeExpression(serialPropRef, methodName, outputStreamVarRef, new CodeVariableReferenceExpression(decopiedVar.Name));
-            saver.Statements.Add(serializeCall);
-            saver.Statements.Add(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(outputStreamVar.Name), "Close"));
+            saver.Statements.Add(new CodeTryCatchFinallyStatement(new CodeStatement[] { new CodeExpressionStatement(serializeCall) },
+                new CodeCatchClause[0], new CodeStatement[] { new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(outputStreamVar.Name), "Close")) }));
 
             xmlWriter.Members.Add(saver);
             //--------------------------------------//
@@ -856,13 +863,19 @@ namespace XmlSchemaWrapperGen
                             {
                                 // This assumes the proxy setter is a single assignment "field =
                                 // value". The value is wrapped in a new wrapper, so a value that
-                                // is already a wrapper gets copied again.
+                                // is already a wrapper gets copied again; null stays null.
                                 CodeAssignStatement assignedValue = prop.SetStatements[0] as CodeAssignStatement;
-                                assignedValue.Right = new CodeObjectCreateExpression(original.BaseType + "Wrapper", new CodeVariableReferenceExpression("value"));
+                                CodeExpression valueRef = new CodeVariableReferenceExpression("value");
+                                CodePrimitiveExpression nullRef = new CodePrimitiveExpression(null);
+                                prop.SetStatements[0] = new CodeConditionStatement(new CodeBinaryOperatorExpression(valueRef, CodeBinaryOperatorType.IdentityEquality, nullRef),
+                                    new CodeStatement[] { new CodeAssignStatement(assignedValue.Left, nullRef) }, new CodeStatement[] { assignedValue });
+                                assignedValue.Right = new CodeObjectCreateExpression(original.BaseType + "Wrapper", valueRef);
 
                                 // copyCode assigns through this.Prop, so the wrapping setter above
-                                // runs once more on a wrapper that was just built.
-                                copyCode.Add(new CodeAssignStatement(right, new CodeObjectCreateExpression(original.BaseType + "Wrapper", left)));
+                                // runs once more on a wrapper that was just built. A null property
+                                // is not copied, and the new wrapper's stays null.
+                                CodeBinaryOperatorExpression isSet = new CodeBinaryOperatorExpression(left, CodeBinaryOperatorType.IdentityInequality, nullRef);
+                                copyCode.Add(new CodeConditionStatement(isSet, new CodeAssignStatement(right, new CodeObjectCreateExpression(original.BaseType + "Wrapper", left))));
                             }
                             else
                             {

@@ -303,8 +303,8 @@ namespace XmlSchemaWrapperGen
         private CodeNamespace TransformToInterfaces(CodeNamespace proxyNs, string rootClassName)
         {
             // The output namespace name is derived from the source one; for "Acme.Orders" it is
-            // "Acme.Orders.ComXml.Interfaces", and for an empty name it starts with a dot.
-            CodeNamespace comInterfaces = new CodeNamespace(proxyNs.Name + ".ComXml.Interfaces");
+            // "Acme.Orders.ComXml.Interfaces", and for the global namespace "ComXml.Interfaces".
+            CodeNamespace comInterfaces = new CodeNamespace((proxyNs.Name.Length > 0 ? proxyNs.Name + "." : "") + "ComXml.Interfaces");
 
             //Create ehlper interface defintions and ronraps then with COM marshalling attributes
             CodeTypeDeclaration validatorInterface = AddValidatorInterface(comInterfaces);

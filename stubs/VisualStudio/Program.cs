@@ -86,9 +86,7 @@ namespace VisualStudio
         private static Solution CreateSolution(string projectFile)
         {
             string name = Path.GetFileNameWithoutExtension(projectFile);
-            XmlDocument projectXml = new XmlDocument();
-            projectXml.Load(projectFile);
-            XmlNode rootNamespace = projectXml.SelectSingleNode("//*[local-name()='RootNamespace']");
+            XmlNode rootNamespace = Load(projectFile).SelectSingleNode("//*[local-name()='RootNamespace']");
             string defaultNamespace = rootNamespace == null ? name : rootNamespace.InnerText;
 
             Project project = Automation.Create<Project>(new Members
@@ -128,13 +126,38 @@ namespace VisualStudio
             return Automation.Create<Properties>(CreateCollection(items));
         }
 
-        /// <summary>The files and folders in a folder, read from the disk each time.</summary>
+        private static XmlDocument Load(string projectFile)
+        {
+            XmlDocument project = new XmlDocument();
+            project.Load(projectFile);
+            return project;
+        }
+
+        /// <summary>The project's items that leave a folder beside it out of the project, as Remove="folder\**".</summary>
+        private static List<XmlElement> Exclusions(XmlDocument project, string path)
+        {
+            return project.SelectNodes("//*[@Remove]").Cast<XmlElement>()
+                .Where(e => e.GetAttribute("Remove").TrimEnd('*', '\\', '/') == Path.GetFileName(path)).ToList();
+        }
+
+        /// <summary>
+        /// The files and folders in a folder, read from the disk each time; in the project's own
+        /// folder, less those that the project file leaves out.
+        /// </summary>
         private static ProjectItems CreateItems(string folder, string projectFile)
         {
             Members members = CreateCollection(() => (Directory.Exists(folder) ? Directory.GetFileSystemEntries(folder) : new string[0])
-                .Where(p => p != projectFile).Select(CreateItem).ToList());
+                .Where(p => p != projectFile && (projectFile == null || Exclusions(Load(projectFile), p).Count == 0)).Select(CreateItem).ToList());
             members["AddFolder"] = a => CreateItem(Directory.CreateDirectory(Path.Combine(folder, (string)a[0])).FullName);
             members["AddFromFile"] = a => CreateItem(Path.GetFullPath((string)a[0]));
+            // Takes a folder on disk, with all it holds, into the project.
+            members["AddFromDirectory"] = a =>
+            {
+                XmlDocument project = Load(projectFile);
+                Exclusions(project, (string)a[0]).ForEach(e => e.ParentNode.RemoveChild(e));
+                project.Save(projectFile);
+                return CreateItem(Path.GetFullPath((string)a[0]));
+            };
             return Automation.Create<ProjectItems>(members);
         }
 
@@ -146,7 +169,8 @@ namespace VisualStudio
                 { "get_Name", a => Path.GetFileName(path) },
                 { "get_Kind", a => isFolder ? Constants.vsProjectItemKindPhysicalFolder : Constants.vsProjectItemKindPhysicalFile },
                 { "get_FileCount", a => (short)1 },
-                { "get_FileNames", a => path },
+                // File names are numbered from 1, as Visual Studio numbers them.
+                { "get_FileNames", a => (short)a[0] == 1 ? path : throw new ArgumentException("index") },
                 { "get_ProjectItems", a => CreateItems(path, null) },
                 { "get_Properties", a => CreateProperties(new Members
                     {

@@ -14,8 +14,9 @@ namespace XmlSchemaAddon {
             if (null == item) {
                 return codeItems;
             }
-            // FileCount is read on every pass, and each name is fetched by its short index.
-            for (short i = 0; i < item.FileCount; i++) {
+            // FileCount is read on every pass, and each name is fetched by its short index, which
+            // starts at 1.
+            for (short i = 1; i <= item.FileCount; i++) {
                 string fileName = item.get_FileNames(i);
                 if (File.Exists(fileName)) {
                     if (string.IsNullOrEmpty(filter)) {
@@ -74,9 +75,9 @@ namespace XmlSchemaAddon {
             }
             string fullFolderPath = Path.GetDirectoryName(proj.FullName) + Path.DirectorySeparatorChar + folderName;
             if (Directory.Exists(fullFolderPath)) {
-                // An unlisted folder of that name is deleted with all its contents before the
-                // folder is added, so the add never collides with leftover files on disk.
-                Directory.Delete(fullFolderPath, true);
+                // An unlisted folder of that name is taken into the project with all its contents,
+                // so the add never collides with the files on disk and none of them is lost.
+                return proj.ProjectItems.AddFromDirectory(fullFolderPath);
             }
             return proj.ProjectItems.AddFolder(folderName, EnvDTE.Constants.vsProjectItemKindPhysicalFolder);
         }

@@ -916,6 +916,9 @@ namespace XmlSchemaAddon
         /// </summary>
         private Boolean GenerateClassLibraryForSchema(String assemblyName, String namespaceName, FileInfo xsdFile)
         {
+            String outputComInterfaceFilePath = null;
+            String outputComWrapperFilePath = null;
+
             try
             {
                 // The output folder is passed inside quotes as "/o:{3}". A trailing backslash
@@ -957,14 +960,18 @@ namespace XmlSchemaAddon
 
                 Trace.TraceInformation("-Done reading proxy classes file" + Environment.NewLine);
 
-                String outputComInterfaceFilePath = Path.GetTempFileName();
-                String outputComWrapperFilePath = Path.GetTempFileName();
+                outputComInterfaceFilePath = Path.GetTempFileName();
+                outputComWrapperFilePath = Path.GetTempFileName();
 
                 Trace.TraceInformation("+Opennng schema file " + Environment.NewLine);
 
-                // The schema text is handed to the wrapper generator below. The reader is closed
-                // once that call returns.
+                // The schema text is read at once and handed to the wrapper generator below, so the
+                // reader is closed before either generator runs.
                 StreamReader schemaReader = xsdFile.OpenText();
+
+                String schemaText = schemaReader.ReadToEnd();
+
+                schemaReader.Close();
 
                 Trace.TraceInformation("-Done opennng schema file " + Environment.NewLine);
 
@@ -989,9 +996,7 @@ namespace XmlSchemaAddon
                     SupportedLanguage.CSharp,
                     new Guid(this.textBoxFactoryClassGuid.Text),
                     outputComWrapperFilePath,
-                    schemaReader.ReadToEnd());
-
-                schemaReader.Close();
+                    schemaText);
 
                 Trace.TraceInformation("-Done creating com wrapper implementation file" + Environment.NewLine);
 
@@ -1104,6 +1109,19 @@ namespace XmlSchemaAddon
                 MessageBox.Show(this, ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 return (false);
+            }
+            finally
+            {
+                // The interface and wrapper sources are temporary, whether the run succeeded or not.
+                if (outputComInterfaceFilePath != null)
+                {
+                    File.Delete(outputComInterfaceFilePath);
+                }
+
+                if (outputComWrapperFilePath != null)
+                {
+                    File.Delete(outputComWrapperFilePath);
+                }
             }
         }
 
