@@ -17,14 +17,14 @@ namespace XmlSchemaWrapperGen
     public class ImplementationGenerator
     {
         private string m_impNamespaceName;
-        private string m_InterfaceNamespaceName;
+        private string m_interfaceNamespaceName;
         private string m_proxyNamespaceName;
         private Guid m_factoryImpGuid;
         
         /// <summary>
         /// Writes interoperable implementation to a specified file path 
         /// </summary>
-        /// <param name="proxyFile">A sream to proxy code</param>
+        /// <param name="proxyFileCode">A sream to proxy code</param>
         /// <param name="language">The language that the code stream is written in</param>
         /// <param name="schema">The schema object that defined the data in the proxy file code</param>
         /// <param name="outputFilepath">Location of the file to write the output to</param>
@@ -115,14 +115,14 @@ namespace XmlSchemaWrapperGen
             string codeString = xsdSchemaCodeReader.ReadToEnd();
 
             // Locate the root element declaration in the code
-            int xmlAttributeDeclartionIndex = codeString.IndexOf("XmlRootAttribute");
-            if (xmlAttributeDeclartionIndex < 0)
+            int xmlAttributeDeclarationIndex = codeString.IndexOf("XmlRootAttribute");
+            if (xmlAttributeDeclarationIndex < 0)
             {
                 return null;
             }
 
             // Case is ignored, so VB's "Partial Public Class" is found too.
-            int classKeyWordIndex = codeString.IndexOf(" class ", xmlAttributeDeclartionIndex, StringComparison.OrdinalIgnoreCase);
+            int classKeyWordIndex = codeString.IndexOf(" class ", xmlAttributeDeclarationIndex, StringComparison.OrdinalIgnoreCase);
             if (classKeyWordIndex < 0)
             {
                 return null;
@@ -130,22 +130,22 @@ namespace XmlSchemaWrapperGen
 
             string letters = "abcdefghijklmnopqrstuvwxyz";
             int classNameStartIndex = codeString.IndexOfAny(letters.ToCharArray(), classKeyWordIndex + " class ".Length);
-            int classNameStartIndex2 = codeString.IndexOfAny(letters.ToUpper().ToCharArray(), classKeyWordIndex + " class ".Length);
+            int upperCaseNameStartIndex = codeString.IndexOfAny(letters.ToUpper().ToCharArray(), classKeyWordIndex + " class ".Length);
 
             // Each search returns -1 when that case is absent, so Min is taken only when both were
             // found; otherwise Max picks the one that was found. A name that starts with '_' is
             // not matched by either search.
-            if (classNameStartIndex > 0 && classNameStartIndex2 > 0)
+            if (classNameStartIndex > 0 && upperCaseNameStartIndex > 0)
             {
-                classNameStartIndex = Math.Min(classNameStartIndex, classNameStartIndex2);
+                classNameStartIndex = Math.Min(classNameStartIndex, upperCaseNameStartIndex);
             }
             else
             {
-                classNameStartIndex = Math.Max(classNameStartIndex, classNameStartIndex2);
+                classNameStartIndex = Math.Max(classNameStartIndex, upperCaseNameStartIndex);
             }
 
-            char[] spaceChars = { ' ', ';', ':', '\r', '\n' };
-            int classNameEndIndex = codeString.IndexOfAny(spaceChars, classNameStartIndex);
+            char[] delimiters = { ' ', ';', ':', '\r', '\n' };
+            int classNameEndIndex = codeString.IndexOfAny(delimiters, classNameStartIndex);
 
             // Name runs from the first letter after " class " to the next space, ';', ':' or line
             // break.
@@ -212,7 +212,7 @@ namespace XmlSchemaWrapperGen
         /// </summary>
         /// <param name="files">A list of code files to compile</param>
         /// <param name="outputFilePath">Location of the assemlby file to generate</param>
-        /// <param name="generateXmlDocumentation">Indication of whether to generate accompanying docuementation file</param>
+        /// <param name="generateXmlDocFile">Indication of whether to generate accompanying docuementation file</param>
         public void CompileCSharpCode(List<string> files, string outputFilePath, bool generateXmlDocFile )
         {
             //----------Compile and generate library-----------------------//
@@ -271,27 +271,27 @@ namespace XmlSchemaWrapperGen
                 throw new InvalidDataException(message);
             }
 
-            CodeDomVisitor VBvisitor = new CodeDomVisitor();
-            VBvisitor.VisitCompilationUnit(parser.CompilationUnit, null);
+            CodeDomVisitor visitor = new CodeDomVisitor();
+            visitor.VisitCompilationUnit(parser.CompilationUnit, null);
 
             // Removing at i shifts the next namespace into slot i, so i steps back to look at it.
-            for (int i = 0; i < VBvisitor.codeCompileUnit.Namespaces.Count; ++i)
+            for (int i = 0; i < visitor.codeCompileUnit.Namespaces.Count; ++i)
             {
-                if (VBvisitor.codeCompileUnit.Namespaces[i].Types.Count == 0)
+                if (visitor.codeCompileUnit.Namespaces[i].Types.Count == 0)
                 {
-                    VBvisitor.codeCompileUnit.Namespaces.RemoveAt(i);
+                    visitor.codeCompileUnit.Namespaces.RemoveAt(i);
                     --i;
                 }
             }
 
-            return VBvisitor.codeCompileUnit;
+            return visitor.codeCompileUnit;
         }
         
         /// <summary>
         /// This method transforms a raw proxcy code generated from an XML schema to an equvalent which can be exposed by
         /// a COM object in a language interoperable manner
         /// </summary>
-        /// <param name="proxyCode">CodeDom represenation of raw memory proxy code</param>
+        /// <param name="proxyNs">CodeDom represenation of raw memory proxy code</param>
         /// <param name="schema">textual representation of the root element of the XML schema the proxy code belongs to </param>
         /// <returns></returns>
         private CodeNamespace TransformToWrapper(CodeNamespace proxyNs, string schema, string rootClassName)
@@ -300,10 +300,10 @@ namespace XmlSchemaWrapperGen
             string namespacePrefix = proxyNs.Name.Length > 0 ? proxyNs.Name + "." : "";
             m_proxyNamespaceName = proxyNs.Name;
             m_impNamespaceName = namespacePrefix + "ComXml";
-            m_InterfaceNamespaceName = namespacePrefix + "ComXml.Interfaces";
+            m_interfaceNamespaceName = namespacePrefix + "ComXml.Interfaces";
 
             CodeNamespace implCode = new CodeNamespace(m_impNamespaceName);
-            implCode.Imports.Add(new CodeNamespaceImport(m_InterfaceNamespaceName));
+            implCode.Imports.Add(new CodeNamespaceImport(m_interfaceNamespaceName));
 
             // Reader and writer are typed against the "I"+root interface. Those interfaces live in
             // the Interfaces namespace imported above and are not generated here.
@@ -358,9 +358,9 @@ namespace XmlSchemaWrapperGen
             proxyDecopier.ReturnType = new CodeTypeReference(proxyType.Name);
             proxyDecopier.Attributes = MemberAttributes.Static | MemberAttributes.Private;
 
-            CodeParameterDeclarationExpression decopiedObjecParam = new CodeParameterDeclarationExpression("I" + proxyType.Name, "xmlObject");
-            CodeArgumentReferenceExpression decopiedObjectRef = new CodeArgumentReferenceExpression(decopiedObjecParam.Name);
-            proxyDecopier.Parameters.Add(decopiedObjecParam);
+            CodeParameterDeclarationExpression decopiedObjectParam = new CodeParameterDeclarationExpression("I" + proxyType.Name, "xmlObject");
+            CodeArgumentReferenceExpression decopiedObjectRef = new CodeArgumentReferenceExpression(decopiedObjectParam.Name);
+            proxyDecopier.Parameters.Add(decopiedObjectParam);
 
             CodeVariableDeclarationStatement rawObject = new CodeVariableDeclarationStatement(proxyType.Name, "rawObj", new CodeObjectCreateExpression(proxyType.Name));
             CodeVariableReferenceExpression rawObjectRef = new CodeVariableReferenceExpression(rawObject.Name);
@@ -416,8 +416,6 @@ namespace XmlSchemaWrapperGen
         /// </summary>
         private CodeStatement CreateComplexArrayToRawArrayCopyCode(CodeExpression sourceArray, CodeExpression targetArray, string arrayType, string rawTypeExtractionMthdName)
         {
-            CodeStatementCollection arrayCopyCode = new CodeStatementCollection();
-
             CodePrimitiveExpression nullRef = new CodePrimitiveExpression(null);
             CodeAssignStatement setToNull = new CodeAssignStatement(targetArray, nullRef);
 
@@ -441,7 +439,7 @@ namespace XmlSchemaWrapperGen
             return containmentCheck;
         }
 
-        private CodeTypeDeclaration CreateFactory(CodeTypeDeclaration reader, CodeTypeDeclaration writer, string validatorInterfactName)
+        private CodeTypeDeclaration CreateFactory(CodeTypeDeclaration reader, CodeTypeDeclaration writer, string validatorInterfaceName)
         {
             CodeTypeDeclaration factory = new CodeTypeDeclaration("XmlFactory");
             factory.IsClass = true;
@@ -451,44 +449,44 @@ namespace XmlSchemaWrapperGen
 
             this.AddComAttributes(factory);
 
-            CodeMemberMethod objectWriterCreator = new CodeMemberMethod();
-            objectWriterCreator.Name = "CreateWriter";
+            CodeMemberMethod createMethod = new CodeMemberMethod();
+            createMethod.Name = "CreateWriter";
             // BaseTypes[0] is the interface the class was given at creation, so the factory
             // returns interface types to COM callers and not the internal classes.
-            objectWriterCreator.ReturnType = new CodeTypeReference(writer.BaseTypes[0].BaseType);
-            objectWriterCreator.Attributes = MemberAttributes.Public;
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects writer according to a specific schema.</summary>", true));
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<returns>The created writer.</returns>", true));
+            createMethod.ReturnType = new CodeTypeReference(writer.BaseTypes[0].BaseType);
+            createMethod.Attributes = MemberAttributes.Public;
+            createMethod.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects writer according to a specific schema.</summary>", true));
+            createMethod.Comments.Add(new CodeCommentStatement("<returns>The created writer.</returns>", true));
 
-            CodeObjectCreateExpression createWriter = new CodeObjectCreateExpression("XmlWriter");
-            objectWriterCreator.Statements.Add(new CodeMethodReturnStatement(createWriter));
-            factory.Members.Add(objectWriterCreator);
+            CodeObjectCreateExpression newObject = new CodeObjectCreateExpression("XmlWriter");
+            createMethod.Statements.Add(new CodeMethodReturnStatement(newObject));
+            factory.Members.Add(createMethod);
 
-            objectWriterCreator = new CodeMemberMethod();
-            objectWriterCreator.Name = "CreateReader";
-            objectWriterCreator.ReturnType = new CodeTypeReference(reader.BaseTypes[0].BaseType);
-            objectWriterCreator.Attributes = MemberAttributes.Public;
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects reader according to a specific schema.</summary>", true));
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<returns>The created reader.</returns>", true));
+            createMethod = new CodeMemberMethod();
+            createMethod.Name = "CreateReader";
+            createMethod.ReturnType = new CodeTypeReference(reader.BaseTypes[0].BaseType);
+            createMethod.Attributes = MemberAttributes.Public;
+            createMethod.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects reader according to a specific schema.</summary>", true));
+            createMethod.Comments.Add(new CodeCommentStatement("<returns>The created reader.</returns>", true));
 
             // The no-argument reader is built with a null validator. Validation events are still
             // raised but ignored by OnSchemaValidateXmlError.
-            createWriter = new CodeObjectCreateExpression("XmlReader", new CodePrimitiveExpression(null));
-            objectWriterCreator.Statements.Add(new CodeMethodReturnStatement(createWriter));
-            factory.Members.Add(objectWriterCreator);
+            newObject = new CodeObjectCreateExpression("XmlReader", new CodePrimitiveExpression(null));
+            createMethod.Statements.Add(new CodeMethodReturnStatement(newObject));
+            factory.Members.Add(createMethod);
 
-            objectWriterCreator = new CodeMemberMethod();
-            objectWriterCreator.Name = "CreateReader";
-            objectWriterCreator.ReturnType = new CodeTypeReference(reader.BaseTypes[0].BaseType);
-            objectWriterCreator.Parameters.Add(new CodeParameterDeclarationExpression(validatorInterfactName, "validationHandler"));
-            objectWriterCreator.Attributes = MemberAttributes.Public;
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects writer according to a specific schema with validation handler.</summary>", true));
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<param name=\"validationHandler\">Validation events handler</param>", true));
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<returns>The created reader.</returns>", true));
+            createMethod = new CodeMemberMethod();
+            createMethod.Name = "CreateReader";
+            createMethod.ReturnType = new CodeTypeReference(reader.BaseTypes[0].BaseType);
+            createMethod.Parameters.Add(new CodeParameterDeclarationExpression(validatorInterfaceName, "validationHandler"));
+            createMethod.Attributes = MemberAttributes.Public;
+            createMethod.Comments.Add(new CodeCommentStatement("<summary>Creates XML objects writer according to a specific schema with validation handler.</summary>", true));
+            createMethod.Comments.Add(new CodeCommentStatement("<param name=\"validationHandler\">Validation events handler</param>", true));
+            createMethod.Comments.Add(new CodeCommentStatement("<returns>The created reader.</returns>", true));
 
-            createWriter = new CodeObjectCreateExpression("XmlReader", new CodeArgumentReferenceExpression("validationHandler"));
-            objectWriterCreator.Statements.Add(new CodeMethodReturnStatement(createWriter));
-            factory.Members.Add(objectWriterCreator);
+            newObject = new CodeObjectCreateExpression("XmlReader", new CodeArgumentReferenceExpression("validationHandler"));
+            createMethod.Statements.Add(new CodeMethodReturnStatement(newObject));
+            factory.Members.Add(createMethod);
 
             return factory;
         }
@@ -499,19 +497,19 @@ namespace XmlSchemaWrapperGen
             // method is CreateOrder. The name must contain "Wrapper", or Substring throws on -1.
             string origProxyClass = typeToCreate.Name.Substring(0, typeToCreate.Name.LastIndexOf("Wrapper"));
 
-            CodeMemberMethod objectWriterCreator = new CodeMemberMethod();
-            objectWriterCreator.Name = "Create" + origProxyClass;
-            objectWriterCreator.ReturnType = new CodeTypeReference(typeToCreate.BaseTypes[0].BaseType);
-            objectWriterCreator.Attributes = MemberAttributes.Public;
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<summary>Creates and returns " + typeToCreate.Name + "</summary>", true));
-            objectWriterCreator.Comments.Add(new CodeCommentStatement("<returns>The created " + typeToCreate.Name + ".</returns>", true));
+            CodeMemberMethod createMethod = new CodeMemberMethod();
+            createMethod.Name = "Create" + origProxyClass;
+            createMethod.ReturnType = new CodeTypeReference(typeToCreate.BaseTypes[0].BaseType);
+            createMethod.Attributes = MemberAttributes.Public;
+            createMethod.Comments.Add(new CodeCommentStatement("<summary>Creates and returns " + typeToCreate.Name + "</summary>", true));
+            createMethod.Comments.Add(new CodeCommentStatement("<returns>The created " + typeToCreate.Name + ".</returns>", true));
 
-            CodeObjectCreateExpression createWriter = new CodeObjectCreateExpression(typeToCreate.Name);
-            objectWriterCreator.Statements.Add(new CodeMethodReturnStatement(createWriter));
-            factory.Members.Add(objectWriterCreator);
+            CodeObjectCreateExpression newObject = new CodeObjectCreateExpression(typeToCreate.Name);
+            createMethod.Statements.Add(new CodeMethodReturnStatement(newObject));
+            factory.Members.Add(createMethod);
         }
 
-        private CodeTypeDeclaration CreateObjectReader(string readingTypeName, string schmea, string schemaRootClassName)
+        private CodeTypeDeclaration CreateObjectReader(string readingTypeName, string schema, string schemaRootClassName)
         {
             CodeTypeDeclaration xmlReader = new CodeTypeDeclaration("XmlReader");
             xmlReader.IsClass = true;
@@ -533,7 +531,7 @@ namespace XmlSchemaWrapperGen
             xmlSchema.Attributes = MemberAttributes.Static | MemberAttributes.Private;
             // The schema text is embedded as a string literal, so the generated library validates
             // without a schema file at run time.
-            xmlSchema.InitExpression = new CodePrimitiveExpression(schmea);
+            xmlSchema.InitExpression = new CodePrimitiveExpression(schema);
             xmlReader.Members.Add(xmlSchema);
 			
 			/*----------Create new default dummy validation senario for backward compatibility--------*/		
@@ -566,17 +564,14 @@ namespace XmlSchemaWrapperGen
             CodeFieldReferenceExpression serialPropRef = new CodeFieldReferenceExpression(null, serializer.Name);
             CodeVariableReferenceExpression fact = new CodeVariableReferenceExpression(serFactory.Name);
 
-            string methodName = "CreateSerializer";
-
-            CodeMethodInvokeExpression getSerializer = new CodeMethodInvokeExpression(fact, methodName, new CodeTypeOfExpression(schemaRootClassName));
+            CodeMethodInvokeExpression getSerializer = new CodeMethodInvokeExpression(fact, "CreateSerializer", new CodeTypeOfExpression(schemaRootClassName));
             validatorConstructor.Statements.Add(new CodeAssignStatement(serialPropRef, getSerializer));
 
             // Schema parse errors and document validation errors both go to the same sink, which
             // forwards them to the validator, if any.
             CodeDelegateCreateExpression eventHandlerCreate = new CodeDelegateCreateExpression(new CodeTypeReference(typeof(ValidationEventHandler)), thisRef, "OnSchemaValidateXmlError");
             CodeVariableReferenceExpression xmlSchemaTypeRef = new CodeVariableReferenceExpression("System.Xml.Schema.XmlSchema");
-            string readerName = "Read";
-            CodeMethodInvokeExpression schemaReader = new CodeMethodInvokeExpression(xmlSchemaTypeRef, readerName,
+            CodeMethodInvokeExpression schemaReader = new CodeMethodInvokeExpression(xmlSchemaTypeRef, "Read",
                 new CodeObjectCreateExpression(typeof(StringReader), new CodeFieldReferenceExpression(null, xmlSchema.Name)), eventHandlerCreate);
 
             CodeVariableDeclarationStatement schemaVar = new CodeVariableDeclarationStatement(typeof(XmlSchema), "schema", schemaReader);
@@ -619,81 +614,78 @@ namespace XmlSchemaWrapperGen
             errorSink.Statements.Add(sevVar);
             CodeVariableReferenceExpression sevRef = new CodeVariableReferenceExpression(sevVar.Name);
             CodePropertyReferenceExpression sevPropRef = new CodePropertyReferenceExpression(new CodeArgumentReferenceExpression(errorSink.Parameters[1].Name), "Severity");
-            setSettings = new CodeAssignStatement(sevRef, new CodeVariableReferenceExpression("ValidationSeverity.Warning"));
+            CodeAssignStatement setWarning = new CodeAssignStatement(sevRef, new CodeVariableReferenceExpression("ValidationSeverity.Warning"));
             cond = new CodeBinaryOperatorExpression(sevPropRef, CodeBinaryOperatorType.ValueEquality, new CodeVariableReferenceExpression("System.Xml.Schema.XmlSeverityType.Warning"));
-            errorSink.Statements.Add(new CodeConditionStatement(cond, setSettings));
+            errorSink.Statements.Add(new CodeConditionStatement(cond, setWarning));
             CodePropertyReferenceExpression msgRef = new CodePropertyReferenceExpression(new CodeArgumentReferenceExpression(errorSink.Parameters[1].Name), "Message");
-            string validationErrorMthd = "OnXmlSchemaValidationError";
-            errorSink.Statements.Add(new CodeMethodInvokeExpression(validatorRef, validationErrorMthd, msgRef, sevRef));
+            errorSink.Statements.Add(new CodeMethodInvokeExpression(validatorRef, "OnXmlSchemaValidationError", msgRef, sevRef));
             xmlReader.Members.Add(errorSink);
             //-------------------------------------------//
 
             //-----------------Create objects from XML file----//
-            errorSink = new CodeMemberMethod();
-            errorSink.Name = "ReadFromFile";
-            errorSink.Attributes = MemberAttributes.Public;
-            errorSink.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "xmlFilePath"));
-            errorSink.ReturnType = new CodeTypeReference(readingTypeName);
-            xmlSchemaTypeRef = new CodeVariableReferenceExpression("System.Xml.XmlReader");
+            CodeMemberMethod readMethod = new CodeMemberMethod();
+            readMethod.Name = "ReadFromFile";
+            readMethod.Attributes = MemberAttributes.Public;
+            readMethod.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "xmlFilePath"));
+            readMethod.ReturnType = new CodeTypeReference(readingTypeName);
+            CodeVariableReferenceExpression xmlReaderTypeRef = new CodeVariableReferenceExpression("System.Xml.XmlReader");
 
-            readerName = "Create";
-            CodeMethodInvokeExpression xmlReaderCall = new CodeMethodInvokeExpression(xmlSchemaTypeRef, readerName,
-                new CodeArgumentReferenceExpression(errorSink.Parameters[0].Name), settingsRef);
+            CodeMethodInvokeExpression xmlReaderCall = new CodeMethodInvokeExpression(xmlReaderTypeRef, "Create",
+                new CodeArgumentReferenceExpression(readMethod.Parameters[0].Name), settingsRef);
 
             CodeVariableDeclarationStatement xmlReaderVar = new CodeVariableDeclarationStatement(typeof(XmlReader), "reader", xmlReaderCall);
-            errorSink.Statements.Add(xmlReaderVar);
+            readMethod.Statements.Add(xmlReaderVar);
             CodeVariableReferenceExpression xmlReaderVarRef = new CodeVariableReferenceExpression(xmlReaderVar.Name);
 
             CodeVariableDeclarationStatement objectReaderVar = new CodeVariableDeclarationStatement(schemaRootClassName, "value", nullRef);
-            errorSink.Statements.Add(objectReaderVar);
+            readMethod.Statements.Add(objectReaderVar);
             CodeVariableReferenceExpression objectReaderVarRef = new CodeVariableReferenceExpression(objectReaderVar.Name);
 
             // Read() moves to the first node. When the input is empty, it returns false, value
             // stays null, and the method returns null and not a wrapper.
             CodeMethodInvokeExpression readerMoved = new CodeMethodInvokeExpression(xmlReaderVarRef, "Read");
 
-            methodName = "Deserialize";
-            CodeMethodInvokeExpression deserialObj = new CodeMethodInvokeExpression(serialPropRef, methodName, xmlReaderVarRef);
+            CodeMethodInvokeExpression deserialObj = new CodeMethodInvokeExpression(serialPropRef, "Deserialize", xmlReaderVarRef);
 
-            setSettings = new CodeAssignStatement(objectReaderVarRef, new CodeCastExpression(schemaRootClassName, deserialObj));
+            CodeAssignStatement setValue = new CodeAssignStatement(objectReaderVarRef, new CodeCastExpression(schemaRootClassName, deserialObj));
             // Close is in a finally block, so an exception from Deserialize closes the reader too.
-            CodeTryCatchFinallyStatement readAndClose = new CodeTryCatchFinallyStatement(new CodeStatement[] { new CodeConditionStatement(readerMoved, setSettings) },
+            CodeTryCatchFinallyStatement readAndClose = new CodeTryCatchFinallyStatement(new CodeStatement[] { new CodeConditionStatement(readerMoved, setValue) },
                 new CodeCatchClause[0], new CodeStatement[] { new CodeExpressionStatement(new CodeMethodInvokeExpression(xmlReaderVarRef, "Close")) });
-            errorSink.Statements.Add(readAndClose);
+            readMethod.Statements.Add(readAndClose);
 
-            errorSink.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
+            readMethod.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
                 new CodeMethodReturnStatement(nullRef)));
 
-            errorSink.Statements.Add(new CodeMethodReturnStatement(new CodeObjectCreateExpression(schemaRootClassName + "Wrapper", objectReaderVarRef)));
-            xmlReader.Members.Add(errorSink);
+            readMethod.Statements.Add(new CodeMethodReturnStatement(new CodeObjectCreateExpression(schemaRootClassName + "Wrapper", objectReaderVarRef)));
+            xmlReader.Members.Add(readMethod);
             //-------------------------------------------//
 
             //-----------------Create objects from XML Stream----//
-            errorSink = new CodeMemberMethod();
-            errorSink.Name = "ReadFromStream";
-            errorSink.Attributes = MemberAttributes.Public;
+            readMethod = new CodeMemberMethod();
+            readMethod.Name = "ReadFromStream";
+            readMethod.Attributes = MemberAttributes.Public;
             // Despite the name, the parameter is the XML text itself; it is wrapped in a
             // StringReader.
-            errorSink.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "xmlStream"));
-            errorSink.ReturnType = new CodeTypeReference(readingTypeName);
+            readMethod.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "xmlStream"));
+            readMethod.ReturnType = new CodeTypeReference(readingTypeName);
 
-            xmlReaderCall = new CodeMethodInvokeExpression(xmlSchemaTypeRef, "Create",
-                new CodeObjectCreateExpression(typeof(StringReader), new CodeArgumentReferenceExpression(errorSink.Parameters[0].Name)), settingsRef);
+            xmlReaderCall = new CodeMethodInvokeExpression(xmlReaderTypeRef, "Create",
+                new CodeObjectCreateExpression(typeof(StringReader), new CodeArgumentReferenceExpression(readMethod.Parameters[0].Name)), settingsRef);
 
             xmlReaderVar = new CodeVariableDeclarationStatement(typeof(XmlReader), "reader", xmlReaderCall);
-            errorSink.Statements.Add(xmlReaderVar);
+            readMethod.Statements.Add(xmlReaderVar);
 
             // The same declaration and statement objects from ReadFromFile are reused. They refer
             // to the variable "reader" by name, so the new declaration above must keep that name.
-            errorSink.Statements.Add(objectReaderVar);
+            readMethod.Statements.Add(objectReaderVar);
 
-            errorSink.Statements.Add(readAndClose);
+            readMethod.Statements.Add(readAndClose);
 
-            errorSink.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
+            readMethod.Statements.Add(new CodeConditionStatement(new CodeBinaryOperatorExpression(objectReaderVarRef, CodeBinaryOperatorType.ValueEquality, nullRef),
                 new CodeMethodReturnStatement(nullRef)));
 
-            errorSink.Statements.Add(new CodeMethodReturnStatement(new CodeObjectCreateExpression(schemaRootClassName + "Wrapper", objectReaderVarRef)));
-            xmlReader.Members.Add(errorSink);
+            readMethod.Statements.Add(new CodeMethodReturnStatement(new CodeObjectCreateExpression(schemaRootClassName + "Wrapper", objectReaderVarRef)));
+            xmlReader.Members.Add(readMethod);
             //-------------------------------------------//
 			
 			//----------Add validator properties----------//
@@ -716,7 +708,7 @@ namespace XmlSchemaWrapperGen
             return xmlReader;
         }
 
-        private CodeTypeDeclaration CreateObjectWriter(string WritingTypeName, string schemaRootClassName)
+        private CodeTypeDeclaration CreateObjectWriter(string writingTypeName, string schemaRootClassName)
         {
             CodeTypeDeclaration xmlWriter = new CodeTypeDeclaration("XmlWriter");
             xmlWriter.IsInterface = false;
@@ -734,14 +726,11 @@ namespace XmlSchemaWrapperGen
             Type serializerFactType = typeof(XmlSerializerFactory);
             CodeVariableDeclarationStatement serFactory = new CodeVariableDeclarationStatement(serializerFactType, "fact", new CodeObjectCreateExpression(serializerFactType));
             ctor.Statements.Add(serFactory);
-            CodeThisReferenceExpression thisRef = new CodeThisReferenceExpression();
             CodeFieldReferenceExpression serialPropRef = new CodeFieldReferenceExpression(null, serializer.Name);
 
             CodeVariableReferenceExpression fact = new CodeVariableReferenceExpression(serFactory.Name);
 
-            string methodName = "CreateSerializer";
-
-            CodeMethodInvokeExpression getSerializer = new CodeMethodInvokeExpression(fact, methodName, new CodeTypeOfExpression(schemaRootClassName));
+            CodeMethodInvokeExpression getSerializer = new CodeMethodInvokeExpression(fact, "CreateSerializer", new CodeTypeOfExpression(schemaRootClassName));
             ctor.Statements.Add(new CodeAssignStatement(serialPropRef, getSerializer));
             xmlWriter.Members.Add(ctor);
 
@@ -750,7 +739,7 @@ namespace XmlSchemaWrapperGen
             saver.Name = "WriteToFile";
             saver.Attributes = MemberAttributes.Public;
             saver.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "outXmlFilePath"));
-            saver.Parameters.Add(new CodeParameterDeclarationExpression(WritingTypeName, "objectToWrite"));
+            saver.Parameters.Add(new CodeParameterDeclarationExpression(writingTypeName, "objectToWrite"));
 
             CodeObjectCreateExpression outputStream = new CodeObjectCreateExpression(typeof(FileStream), new CodeArgumentReferenceExpression(saver.Parameters[0].Name),
                 new CodeVariableReferenceExpression("System.IO.FileMode.Create"), new CodeVariableReferenceExpression("System.IO.FileAccess.Write"));
@@ -760,15 +749,13 @@ namespace XmlSchemaWrapperGen
             CodeVariableDeclarationStatement outputStreamVar = new CodeVariableDeclarationStatement(typeof(Stream), "stream", outputStream);
             CodeVariableReferenceExpression outputStreamVarRef = new CodeVariableReferenceExpression(outputStreamVar.Name);
 
-            CodeTypeReferenceExpression thisRefExpr = new CodeTypeReferenceExpression(xmlWriter.Name);
-            methodName = "GetProxyClass";
-            CodeMethodInvokeExpression decopier = new CodeMethodInvokeExpression(thisRefExpr, methodName, new CodeArgumentReferenceExpression(saver.Parameters[1].Name));
+            CodeTypeReferenceExpression writerTypeRef = new CodeTypeReferenceExpression(xmlWriter.Name);
+            CodeMethodInvokeExpression decopier = new CodeMethodInvokeExpression(writerTypeRef, "GetProxyClass", new CodeArgumentReferenceExpression(saver.Parameters[1].Name));
             CodeVariableDeclarationStatement decopiedVar = new CodeVariableDeclarationStatement(schemaRootClassName, "rawObj", decopier);
             saver.Statements.Add(decopiedVar);
             saver.Statements.Add(outputStreamVar);
 
-            methodName = "Serialize";
-            CodeMethodInvokeExpression serializeCall = new CodeMethodInvokeExpression(serialPropRef, methodName, outputStreamVarRef, new CodeVariableReferenceExpression(decopiedVar.Name));
+            CodeMethodInvokeExpression serializeCall = new CodeMethodInvokeExpression(serialPropRef, "Serialize", outputStreamVarRef, new CodeVariableReferenceExpression(decopiedVar.Name));
             saver.Statements.Add(new CodeTryCatchFinallyStatement(new CodeStatement[] { new CodeExpressionStatement(serializeCall) },
                 new CodeCatchClause[0], new CodeStatement[] { new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(outputStreamVar.Name), "Close")) }));
 
@@ -780,7 +767,7 @@ namespace XmlSchemaWrapperGen
             saver.Parameters.Add(new CodeParameterDeclarationExpression(typeof(string), "outXmlStream"));
             // The XML text is returned through an out parameter and not as the return value.
             saver.Parameters[0].Direction = FieldDirection.Out;
-            saver.Parameters.Add(new CodeParameterDeclarationExpression(WritingTypeName, "objectToWrite"));
+            saver.Parameters.Add(new CodeParameterDeclarationExpression(writingTypeName, "objectToWrite"));
 
             CodeObjectCreateExpression createStrPtr = new CodeObjectCreateExpression(typeof(StringBuilder), new CodePrimitiveExpression(2000));
             CodeVariableDeclarationStatement strPtrVar = new CodeVariableDeclarationStatement(typeof(StringBuilder), "str", createStrPtr);
@@ -792,14 +779,12 @@ namespace XmlSchemaWrapperGen
             CodeVariableReferenceExpression writerVarRef = new CodeVariableReferenceExpression(writerVar.Name);
             saver.Statements.Add(writerVar);
 
-            thisRefExpr = new CodeTypeReferenceExpression(xmlWriter.Name);
-            methodName = "GetProxyClass";
-            decopier = new CodeMethodInvokeExpression(thisRefExpr, methodName, new CodeArgumentReferenceExpression(saver.Parameters[1].Name));
+            writerTypeRef = new CodeTypeReferenceExpression(xmlWriter.Name);
+            decopier = new CodeMethodInvokeExpression(writerTypeRef, "GetProxyClass", new CodeArgumentReferenceExpression(saver.Parameters[1].Name));
             decopiedVar = new CodeVariableDeclarationStatement(schemaRootClassName, "rawObj", decopier);
             saver.Statements.Add(decopiedVar);
 
-            methodName = "Serialize";
-            serializeCall = new CodeMethodInvokeExpression(serialPropRef, methodName, writerVarRef, new CodeVariableReferenceExpression(decopiedVar.Name));
+            serializeCall = new CodeMethodInvokeExpression(serialPropRef, "Serialize", writerVarRef, new CodeVariableReferenceExpression(decopiedVar.Name));
             saver.Statements.Add(serializeCall);
             saver.Statements.Add(new CodeMethodInvokeExpression(writerVarRef, "Close"));
             saver.Statements.Add(new CodeAssignStatement(new CodeArgumentReferenceExpression(saver.Parameters[0].Name),
@@ -960,16 +945,17 @@ namespace XmlSchemaWrapperGen
 
             // Only the factory is ComVisible; COM clients reach the readers, writers and wrappers
             // through the interfaces it returns.
+            CodeExpression visibleVal = null;
             if (type.BaseTypes[0].BaseType == "IXmlFactory")
             {
-                guidVal = new CodePrimitiveExpression(true);
+                visibleVal = new CodePrimitiveExpression(true);
             }
             else
             {
-                guidVal = new CodePrimitiveExpression(false);
+                visibleVal = new CodePrimitiveExpression(false);
             }
 
-            comAttrib.Arguments.Add(new CodeAttributeArgument(guidVal));
+            comAttrib.Arguments.Add(new CodeAttributeArgument(visibleVal));
             type.CustomAttributes.Add(comAttrib);
             /*--------------------------*/
 
@@ -986,8 +972,6 @@ namespace XmlSchemaWrapperGen
         
         private CodeStatementCollection CreateArrayCopyCode(CodeExpression sourceArray, CodeExpression targetArray, CodeTypeReference arrayType)
         {
-            CodeStatementCollection arrayCopyCode = new CodeStatementCollection();
-
             CodePrimitiveExpression nullRef = new CodePrimitiveExpression(null);
             CodeAssignStatement setToNull = new CodeAssignStatement(targetArray, nullRef);
 
@@ -1011,18 +995,16 @@ namespace XmlSchemaWrapperGen
             CodeBinaryOperatorExpression checkIsNullCond = new CodeBinaryOperatorExpression(sourceArray, CodeBinaryOperatorType.ValueEquality, nullRef);
 
             CodeConditionStatement containmentCheck = new CodeConditionStatement(checkIsNullCond, new CodeStatement[] { setToNull }, arrayCopyOnLst.ToArray());
-            CodeStatement[] padder = new CodeStatement[] { containmentCheck };
-
-            return new CodeStatementCollection(padder);
+            return new CodeStatementCollection(new CodeStatement[] { containmentCheck });
         }
 
-        private CodeIterationStatement CreateIterationStatement(string interatorIndexVarName, CodeExpression iterationCount)
+        private CodeIterationStatement CreateIterationStatement(string iteratorIndexVarName, CodeExpression iterationCount)
         {
             // Produces "for (int i = 0; i < count; i = i + 1)". The count expression, here
             // src.Length, is evaluated on each pass.
-            CodeVariableDeclarationStatement loopVariableRef = new CodeVariableDeclarationStatement(typeof(int), interatorIndexVarName, new CodePrimitiveExpression(0));
-            CodeIterationStatement loop = new CodeIterationStatement(loopVariableRef, new CodeBinaryOperatorExpression(new CodeVariableReferenceExpression(interatorIndexVarName), CodeBinaryOperatorType.LessThan, iterationCount),
-                new CodeAssignStatement(new CodeVariableReferenceExpression(interatorIndexVarName), new CodeBinaryOperatorExpression(new CodeVariableReferenceExpression(interatorIndexVarName), CodeBinaryOperatorType.Add, new CodePrimitiveExpression(1))));
+            CodeVariableDeclarationStatement loopVariableRef = new CodeVariableDeclarationStatement(typeof(int), iteratorIndexVarName, new CodePrimitiveExpression(0));
+            CodeIterationStatement loop = new CodeIterationStatement(loopVariableRef, new CodeBinaryOperatorExpression(new CodeVariableReferenceExpression(iteratorIndexVarName), CodeBinaryOperatorType.LessThan, iterationCount),
+                new CodeAssignStatement(new CodeVariableReferenceExpression(iteratorIndexVarName), new CodeBinaryOperatorExpression(new CodeVariableReferenceExpression(iteratorIndexVarName), CodeBinaryOperatorType.Add, new CodePrimitiveExpression(1))));
 
             return loop;
         }
