@@ -46,7 +46,7 @@ namespace XmlSchemaWrapperGen
 
 
         /// <summary>
-        /// Transforms a source code file of a C# or VB XML proxy generated from XSD wuth XML.exe into COM wrapping interfaces.
+        /// Transforms a source code file of a C# or VB XML proxy generated from XSD wuth xsd.exe into COM wrapping interfaces.
         /// </summary>
         /// <param name="proxyFileCode">TextReader to sourse code (stream or file) of proxy classes for XML serialization.</param>
         /// <param name="language">The language for the source code. CSharp Or VB are suported.</param>
@@ -57,7 +57,7 @@ namespace XmlSchemaWrapperGen
         /// a class type with <see cref="System.Xml.Serialization.XmlRootAttribute"/> attribute.</exception>
         /// <exception cref="System.ArgumentNullException">Thrown if the filepath to output the code to is null or points to an empty file or to a file in a non existing directory.</exception>
         /// <remarks>
-        /// <para><b>For this methd to complete succesfully "XMLSchema.exe" must be called on a schema with "XmlElement" feature switch</b></para>
+        /// <para><b>For this methd to complete succesfully "xsd.exe" must be called on a schema with "XmlElement" feature switch</b></para>
         /// <para>
         /// The wrapping interface class uses the XmlRootAttribute to desicde what is the type that represent the root element of the XML serialization.
         /// Later on additional types are added to the new code as well
@@ -103,7 +103,7 @@ namespace XmlSchemaWrapperGen
         }
 
         /// <summary>
-        /// Transforms a source code file of a C# or VB XML proxy generated from XSD wuth XML.exe into COM wrapping interfaces.
+        /// Transforms a source code file of a C# or VB XML proxy generated from XSD wuth xsd.exe into COM wrapping interfaces.
         /// </summary>
         /// <param name="proxyFileCode">TextReader to sourse code (stream or file) of proxy classes for XML serialization.</param>
         /// <param name="language">The language for the source code. CSharp Or VB are suported.</param>
@@ -113,7 +113,7 @@ namespace XmlSchemaWrapperGen
         /// a class type with <see cref="System.Xml.Serialization.XmlRootAttribute"/> attribute.</exception>
         /// <returns>A CodeDOM structure representing the generated file.</returns>
         /// <remarks>
-        /// <para><b>For this methd to complete succesfully "XMLSchema.exe" must be called on a schema with "XmlElement" feature switch</b></para>
+        /// <para><b>For this methd to complete succesfully "xsd.exe" must be called on a schema with "XmlElement" feature switch</b></para>
         /// <para>
         /// The wrapping interface class uses the XmlRootAttribute to desicde what is the type that represent the root element of the XML serialization.
         /// Later on additional types are added to the new code as well
@@ -200,16 +200,16 @@ namespace XmlSchemaWrapperGen
                 nameStart = Math.Max(nameStart, upperCaseNameStart);
             }
 
-            char[] delimitors = { ' ', ';', ':', '\r', '\n' };
+            char[] delimiters = { ' ', ';', ':', '\r', '\n' };
             // The name ends at a space, ';', ':' or a line break, so "class Foo : Base" yields "Foo"
             // and VB's "Class Foo" at the end of its line yields "Foo".
-            int nameEnd = fullCode.IndexOfAny(delimitors, nameStart);
+            int nameEnd = fullCode.IndexOfAny(delimiters, nameStart);
 
             // For "public partial class Order : object" the name starts at 'O' and ends at the
             // space, giving "Order".
-            string classNameNs = fullCode.Substring(nameStart, nameEnd - nameStart);
+            string className = fullCode.Substring(nameStart, nameEnd - nameStart);
 
-            return classNameNs;
+            return className;
         }
 
         #region Code genration and parsing of a specific language
@@ -468,16 +468,16 @@ namespace XmlSchemaWrapperGen
             ret.Comments.Add(new CodeCommentStatement("<summary>" + "XML reader that reads " + readingTypeName + " XML objects.</summary>", true));
             AddComAttributes(ret);
 
-            CodeMemberMethod readFromFolder = new CodeMemberMethod();
-            readFromFolder.Name = "ReadFromFile";
-            readFromFolder.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "xmlFilePath"));
-            readFromFolder.ReturnType = new CodeTypeReference(readingTypeName);
-            readFromFolder.Comments.Add(new CodeCommentStatement("<summary>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("Reads XML objects that implements the " + readingTypeName + " interface, from XML file." , true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("</summary>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("<param name=\"xmlFilePath\">Path to the XML file to read.</param>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("<returns>The read object or null if reading failed.</returns>", true));
-            ret.Members.Add(readFromFolder);
+            CodeMemberMethod readFromFile = new CodeMemberMethod();
+            readFromFile.Name = "ReadFromFile";
+            readFromFile.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "xmlFilePath"));
+            readFromFile.ReturnType = new CodeTypeReference(readingTypeName);
+            readFromFile.Comments.Add(new CodeCommentStatement("<summary>", true));
+            readFromFile.Comments.Add(new CodeCommentStatement("Reads XML objects that implements the " + readingTypeName + " interface, from XML file." , true));
+            readFromFile.Comments.Add(new CodeCommentStatement("</summary>", true));
+            readFromFile.Comments.Add(new CodeCommentStatement("<param name=\"xmlFilePath\">Path to the XML file to read.</param>", true));
+            readFromFile.Comments.Add(new CodeCommentStatement("<returns>The read object or null if reading failed.</returns>", true));
+            ret.Members.Add(readFromFile);
 
             CodeMemberMethod readFromStream = new CodeMemberMethod();
             readFromStream.Name = "ReadFromStream";
@@ -510,40 +510,40 @@ namespace XmlSchemaWrapperGen
         /// <summary>
         /// Defines an interface for writers of instance documents of the given target.
         /// </summary>
-        /// <param name="WritingTypeName">The class from which the interface is generated</param>
+        /// <param name="writingTypeName">The class from which the interface is generated</param>
         /// <returns>CodeDOM structure for the writer interface</returns>
-        private CodeTypeDeclaration CreateObjectWriterInterface(string WritingTypeName)
+        private CodeTypeDeclaration CreateObjectWriterInterface(string writingTypeName)
         {
             CodeTypeDeclaration ret = new CodeTypeDeclaration("IXmlWriter");
             ret.IsInterface = true;
             ret.Attributes = MemberAttributes.Public;
-            ret.Comments.Add(new CodeCommentStatement("<summary>" + "XML writer that writes " + WritingTypeName + " XML objects.</summary>", true));
+            ret.Comments.Add(new CodeCommentStatement("<summary>" + "XML writer that writes " + writingTypeName + " XML objects.</summary>", true));
             AddComAttributes(ret);
 
-            CodeMemberMethod readFromFolder = new CodeMemberMethod();
-            readFromFolder.Name = "WriteToFile";
-            readFromFolder.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "outXmlFilePath"));
-            readFromFolder.Parameters.Add(new CodeParameterDeclarationExpression(WritingTypeName, "objectToWrite"));
-            readFromFolder.Comments.Add(new CodeCommentStatement("<summary>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("Writes the given " + WritingTypeName + " to XML file.", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("</summary>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("<param name=\"outXmlFilePath\">Path to the XML file to write to.</param>", true));
-            readFromFolder.Comments.Add(new CodeCommentStatement("<param name=\"objectToWrite\">The XML object to write into the file.</param>", true));
-            ret.Members.Add(readFromFolder);
+            CodeMemberMethod writeToFile = new CodeMemberMethod();
+            writeToFile.Name = "WriteToFile";
+            writeToFile.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "outXmlFilePath"));
+            writeToFile.Parameters.Add(new CodeParameterDeclarationExpression(writingTypeName, "objectToWrite"));
+            writeToFile.Comments.Add(new CodeCommentStatement("<summary>", true));
+            writeToFile.Comments.Add(new CodeCommentStatement("Writes the given " + writingTypeName + " to XML file.", true));
+            writeToFile.Comments.Add(new CodeCommentStatement("</summary>", true));
+            writeToFile.Comments.Add(new CodeCommentStatement("<param name=\"outXmlFilePath\">Path to the XML file to write to.</param>", true));
+            writeToFile.Comments.Add(new CodeCommentStatement("<param name=\"objectToWrite\">The XML object to write into the file.</param>", true));
+            ret.Members.Add(writeToFile);
 
-            CodeMemberMethod readFromStream = new CodeMemberMethod();
-            readFromStream.Name = "WriteToStream";
-            readFromStream.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "outXmlStream"));
+            CodeMemberMethod writeToStream = new CodeMemberMethod();
+            writeToStream.Name = "WriteToStream";
+            writeToStream.Parameters.Add(new CodeParameterDeclarationExpression(typeof(System.String), "outXmlStream"));
             // The first parameter is marked out, so the caller receives the produced XML string;
             // the index assumes it was added first.
-            readFromStream.Parameters[0].Direction = FieldDirection.Out;
-            readFromStream.Parameters.Add(new CodeParameterDeclarationExpression(WritingTypeName, "objectToWrite"));
-            readFromStream.Comments.Add(new CodeCommentStatement("<summary>", true));
-            readFromStream.Comments.Add(new CodeCommentStatement("Writes the given " + WritingTypeName + " to XML string.", true));
-            readFromStream.Comments.Add(new CodeCommentStatement("</summary>", true));
-            readFromStream.Comments.Add(new CodeCommentStatement("<param name=\"outXmlStream\">String to write the object into.</param>", true));
-            readFromStream.Comments.Add(new CodeCommentStatement("<param name=\"objectToWrite\">The XML object to write into the string.</param>", true));
-            ret.Members.Add(readFromStream);
+            writeToStream.Parameters[0].Direction = FieldDirection.Out;
+            writeToStream.Parameters.Add(new CodeParameterDeclarationExpression(writingTypeName, "objectToWrite"));
+            writeToStream.Comments.Add(new CodeCommentStatement("<summary>", true));
+            writeToStream.Comments.Add(new CodeCommentStatement("Writes the given " + writingTypeName + " to XML string.", true));
+            writeToStream.Comments.Add(new CodeCommentStatement("</summary>", true));
+            writeToStream.Comments.Add(new CodeCommentStatement("<param name=\"outXmlStream\">String to write the object into.</param>", true));
+            writeToStream.Comments.Add(new CodeCommentStatement("<param name=\"objectToWrite\">The XML object to write into the string.</param>", true));
+            ret.Members.Add(writeToStream);
 
             return ret;
         }
