@@ -110,7 +110,7 @@ namespace XmlSchemaAddon {
 
         internal static void SetItemBuildAction(EnvDTE.ProjectItem item, BuildAction action) {
             // The enum's integer value is written, e.g. Compile becomes 1.
-            SetProjectItemProperty((ProjectItem)item, ProjectItemProperty.BuildAction, (int)action);
+            SetProjectItemProperty(item, ProjectItemProperty.BuildAction, (int)action);
         }
 
         internal static object GetProjectItemProperty(ProjectItem item, ProjectItemProperty propType) {

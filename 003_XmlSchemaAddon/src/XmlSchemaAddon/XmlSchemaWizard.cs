@@ -648,7 +648,7 @@ namespace XmlSchemaAddon
                 return;
             }
 
-            if (ValidateSachmaFile(schemaFile) == false)
+            if (ValidateSchemaFile(schemaFile) == false)
             {
                  MessageBox.Show(this, 
                      "The file " + schemaFile.File.FullName + " don't contains valid XML schema", 
@@ -741,7 +741,7 @@ namespace XmlSchemaAddon
         /// <summary>
         /// Returns false when the file cannot be opened or cannot be parsed as an XML schema.
         /// </summary>
-        private Boolean ValidateSachmaFile(SchemaFile file)
+        private Boolean ValidateSchemaFile(SchemaFile file)
         {
             StreamReader reader = null;
 
@@ -764,7 +764,7 @@ namespace XmlSchemaAddon
 
                 // Only parsing matters here; a schema that reads without exception counts as
                 // valid.
-                XmlSchema schema = XmlSchema.Read(xmlReader, null);
+                XmlSchema.Read(xmlReader, null);
             }
             catch
             {
@@ -1035,7 +1035,7 @@ namespace XmlSchemaAddon
 
                 Trace.TraceInformation("-Done compiling" + Environment.NewLine);
 
-                String generatedAssemblyFileName = Path.GetFileNameWithoutExtension(xsdFile.Name);
+                String schemaName = Path.GetFileNameWithoutExtension(xsdFile.Name);
 
                 Trace.TraceInformation("+Uneregistering assembly" + Environment.NewLine);
 
@@ -1050,7 +1050,7 @@ namespace XmlSchemaAddon
                 // All generated files go into a project folder named after the schema, so
                 // "orders.xsd" gives "orders_Objects".
                 ProjectItem docPrjItem = IDECodeLibrary.MoveFileToProjectFolder(
-                    new FileInfo(xsdDocumentationFile), generatedAssemblyFileName + "_Objects", GetSelectedProject());
+                    new FileInfo(xsdDocumentationFile), schemaName + "_Objects", GetSelectedProject());
 
                 IDECodeLibrary.SetItemBuildAction(docPrjItem, IDECodeLibrary.BuildAction.None);
 
@@ -1059,7 +1059,7 @@ namespace XmlSchemaAddon
                 Trace.TraceInformation("+Moving class library to project folder" + Environment.NewLine);
 
                 ProjectItem generatedProjectItem = IDECodeLibrary.MoveFileToProjectFolder(
-                    new FileInfo(generatedAssemblyPath), generatedAssemblyFileName + "_Objects", GetSelectedProject());
+                    new FileInfo(generatedAssemblyPath), schemaName + "_Objects", GetSelectedProject());
 
                 Trace.TraceInformation("-Done moving class library to project folder" + Environment.NewLine);
 
@@ -1075,8 +1075,8 @@ namespace XmlSchemaAddon
                 // GetTempPath ends with a separator, so plain concatenation yields a valid file
                 // path such as "C:\Temp\orders.txt".
                 ProjectItem readmeProjectItem = IDECodeLibrary.MoveFileToProjectFolder(
-                            CreateReadmeFile(Path.GetTempPath() + generatedAssemblyFileName + ".txt", generatedAssemblyDestPath), 
-                            generatedAssemblyFileName + "_Objects", GetSelectedProject());
+                            CreateReadmeFile(Path.GetTempPath() + schemaName + ".txt", generatedAssemblyDestPath), 
+                            schemaName + "_Objects", GetSelectedProject());
 
                 Trace.TraceInformation("-Done moving readme file to project folder" + Environment.NewLine);
 
@@ -1144,16 +1144,16 @@ namespace XmlSchemaAddon
             writer.WriteLine();
 
             // Get the path of the add-in which contains PrintLIBID.exe
-            String assemblyDirPath = Assembly.GetExecutingAssembly().Location;
+            String printLibIdPath = Assembly.GetExecutingAssembly().Location;
             
-            assemblyDirPath = Path.GetDirectoryName(assemblyDirPath) +
+            printLibIdPath = Path.GetDirectoryName(printLibIdPath) +
                               Path.DirectorySeparatorChar + "PrintLIBID.exe";
             Process process = null;
             String lineFromOutput = null;
 
             try
             {
-                ProcessStartInfo startInfo = new ProcessStartInfo(assemblyDirPath, "\"" + generatedAssemblyPath + "\"");
+                ProcessStartInfo startInfo = new ProcessStartInfo(printLibIdPath, "\"" + generatedAssemblyPath + "\"");
 
                 startInfo.CreateNoWindow = true;
                 startInfo.UseShellExecute = false;
