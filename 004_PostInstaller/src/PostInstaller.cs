@@ -27,15 +27,15 @@ namespace PostInstaller
         /// </summary>
         void PostInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
-            string uninstall = GetVsAddInPath("8.0");
-            if (uninstall != null && File.Exists(uninstall))
+            string addInPath = GetVsAddInPath("8.0");
+            if (addInPath != null && File.Exists(addInPath))
             {
-                File.Delete(uninstall);
+                File.Delete(addInPath);
             }
-            uninstall = GetVsAddInPath("9.0");
-            if (uninstall != null && File.Exists(uninstall))
+            addInPath = GetVsAddInPath("9.0");
+            if (addInPath != null && File.Exists(addInPath))
             {
-                File.Delete(uninstall);
+                File.Delete(addInPath);
             }
         }
 
